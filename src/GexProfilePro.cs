@@ -694,6 +694,7 @@ namespace ATAS.Indicators.Technical
 
                 // Prior diamonds por strike sobre las barras del perfil GEX
                 DrawStrikePriors(context, mult);
+                DrawMaxPriors(context, mult);
 
                 // Perfil de convexidad (OI) — lado derecho
                 DrawConvexity(context, chartW);
@@ -948,7 +949,7 @@ namespace ATAS.Indicators.Technical
             int scoreLarg = gammaReg + gexPos + volReg + levelReg + drrReg + ofConf + ofConvReg;
 
             // Determinar: día alcista vs bajista según ZG y GEX Vol
-            bool aboveConvex = _zeroConvex > 0 && spot > (double)(_zeroConvex * GetMult());
+            bool aboveConvex = _zeroConvex > 0 && spot > (double)_zeroConvex;
             bool today_bull = gammaReg > 0 && !(volReg < 0);
             bool today_bear = gammaReg < 0 && !(volReg > 0);
 
@@ -1426,6 +1427,27 @@ namespace ATAS.Indicators.Technical
                     int r = _histRadii[i];
                     DrawDiamond(c, cx, cy2, r, _histColors[i]);
                 }
+            }
+        }
+
+        // ── Max change GEX: rombos de los strikes que más cambiaron sobre el perfil GEX ──
+        private void DrawMaxPriors(RenderContext c, decimal mult)
+        {
+            if (!ShowMaxPriors || ChartInfo == null || mult == 0) return;
+            double maxAbs = 0;
+            foreach (var s in _strikesData) if (Math.Abs(s.GexVol) > maxAbs) maxAbs = Math.Abs(s.GexVol);
+            if (maxAbs == 0) return;
+
+            int chartW  = ChartInfo.Region.Width;
+            int originX = (int)(chartW * GexVolOriginPct / 100.0);
+            int maxBarW = Math.Max(10, (int)(chartW * GexVolWidthPct / 100.0));
+            var priors  = _maxPriors;
+            for (int i = 0; i < Math.Min(priors.Length, _histColors.Length); i++)
+            {
+                int cy = ChartInfo.GetYByPrice(priors[i].strike * mult, false);
+                if (cy <= 0) continue;
+                int cx = originX + Math.Max(2, (int)(Math.Abs(priors[i].priorValue) / maxAbs * maxBarW));
+                DrawDiamond(c, cx, cy, _histRadii[i], _histColors[i]);
             }
         }
 

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using ATAS.Indicators.Technical;
 using GexStandIn;
+using static System.FormattableString;
 
 namespace Garnetia.Tests
 {
@@ -62,6 +63,19 @@ namespace Garnetia.Tests
             typeof(GexProfilePro).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(ind, value);
 
         protected void WriteData(string ticker, string json) => File.WriteAllText(Path.Combine(Data, ticker + ".json"), json);
+
+        // Spot sobre ZG (480), gamma positivo, colchón abajo y zero convexity (477) bajo el spot
+        protected const string Iman = "[476,0,-10,-5],[478,0,-20,30],[480,0,30,35],[482,0,40,-15],[484,0,15,-10],[486,0,-5,-5]";
+
+        protected void WriteChain(double spot, double drr, string rows, string orderflow = "{}") =>
+            WriteData("QQQ", Invariant($"{{\"spot\":{spot},\"delta_risk_reversal\":{drr},\"chain\":[{rows}],\"orderflow\":{orderflow}}}"));
+
+        // Precio del API en y del chart, con el multiplicador automático (último cierre / spot)
+        protected static int Y(GexProfilePro ind, double price, double spot) =>
+            ind.ChartInfo.GetYByPrice((decimal)price * Mult(ind, spot), false);
+
+        protected static decimal Mult(GexProfilePro ind, double spot) =>
+            Math.Round(ind.GetCandle(ind.CurrentBar - 1).Close / (decimal)spot, 4);
 
         protected void CopyShippedData() =>
             File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "QQQ.json"), Path.Combine(Data, "QQQ.json"));
