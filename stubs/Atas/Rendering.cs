@@ -11,22 +11,16 @@ namespace OFT.Rendering.Tools
 {
     public class RenderFont
     {
-        public RenderFont(string family, float size, FontStyle style = FontStyle.Regular)
-        {
-            Family = family; Size = size; Style = style;
-        }
+        public RenderFont(string family, float size, FontStyle style = FontStyle.Regular) { Size = size; }
 
-        public string Family { get; }
         public float Size { get; }
-        public FontStyle Style { get; }
     }
 
     public class RenderPen
     {
-        public RenderPen(Color color, float width) { Color = color; Width = width; }
+        public RenderPen(Color color, float width) { Color = color; }
 
         public Color Color { get; }
-        public float Width { get; }
     }
 }
 
