@@ -62,13 +62,12 @@ namespace Garnetia.Tests
         protected static void Set(GexProfilePro ind, string field, object value) =>
             typeof(GexProfilePro).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(ind, value);
 
-        protected void WriteData(string ticker, string json) => File.WriteAllText(Path.Combine(Data, ticker + ".json"), json);
-
         // Spot sobre ZG (480), gamma positivo, colchón abajo y zero convexity (477) bajo el spot
         protected const string Iman = "[476,0,-10,-5],[478,0,-20,30],[480,0,30,35],[482,0,40,-15],[484,0,15,-10],[486,0,-5,-5]";
 
         protected void WriteChain(double spot, double drr, string rows, string orderflow = "{}") =>
-            WriteData("QQQ", Invariant($"{{\"spot\":{spot},\"delta_risk_reversal\":{drr},\"chain\":[{rows}],\"orderflow\":{orderflow}}}"));
+            File.WriteAllText(Path.Combine(Data, "QQQ.json"),
+                Invariant($"{{\"spot\":{spot},\"delta_risk_reversal\":{drr},\"chain\":[{rows}],\"orderflow\":{orderflow}}}"));
 
         // Precio del API en y del chart, con el multiplicador automático (último cierre / spot)
         protected static int Y(GexProfilePro ind, double price, double spot) =>
