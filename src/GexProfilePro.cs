@@ -779,7 +779,7 @@ namespace ATAS.Indicators.Technical
                 }
                 else if (ShowGexLabels && barW >= 24 && barH >= 7)
                 {
-                    string lbl = $"{s.GexVol:F0}";
+                    string lbl = $"{val:F0}";
                     c.DrawString(lbl, _fSmall, Color.White, originX + 3, y - 5);
                 }
 

@@ -59,6 +59,11 @@ namespace Garnetia.Tests
             int x = ind.ChartInfo.GetXByBar(past, true);
             Assert.Contains($"Ellipse ({x - 5},{Y(ind, 480, 481) - 5}) 10x10 #DC00E664", lines);
             Assert.Contains($"Ellipse ({x - 5},{Y(ind, 476, 481) - 5}) 10x10 #DCE63232", lines);
+
+            // Sin GEX vol (sum_gex_vol = 0) el perfil usa el OI y rotula cada barra con su valor
+            WriteChain(481, 0.1, "[476,0,0,-5],[478,0,0,35],[480,0,0,30]");
+            await Fetch(ind);
+            Assert.Contains(ind.Render().Lines, l => l.StartsWith("String \"35\" at (3,"));
         }
 
         [Fact]
