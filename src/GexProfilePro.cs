@@ -936,22 +936,22 @@ namespace ATAS.Indicators.Technical
             int drrReg = _deltaRR > 0.05 ? 1 : _deltaRR < -0.05 ? -1 : 0;
 
             // ── 6. GEX OI sobre spot: negativo amplifica, positivo amortigua ──
-            double ofDexAbove = 0;
-            if (strikes.Length > 0) foreach (var s in strikes) if ((double)s.Price > spot) ofDexAbove += s.GexOi;
-            int ofConf = ofDexAbove < 0 ? 1 : ofDexAbove > 0 ? -1 : 0;
+            double gexOiAbove = 0;
+            if (strikes.Length > 0) foreach (var s in strikes) if ((double)s.Price > spot) gexOiAbove += s.GexOi;
+            int aboveReg = gexOiAbove < 0 ? 1 : gexOiAbove > 0 ? -1 : 0;
 
             // ── 7. GEX OI bajo spot: positivo = colchón, negativo = tobogán ──
-            double ofConv = 0;
-            if (strikes.Length > 0) foreach (var s in strikes) if ((double)s.Price < spot) ofConv += s.GexOi;
-            int ofConvReg = ofConv > 0 ? 1 : ofConv < 0 ? -1 : 0;
+            double gexOiBelow = 0;
+            if (strikes.Length > 0) foreach (var s in strikes) if ((double)s.Price < spot) gexOiBelow += s.GexOi;
+            int belowReg = gexOiBelow > 0 ? 1 : gexOiBelow < 0 ? -1 : 0;
 
             // ── Score total ──
-            int scoreLarg = gammaReg + gexPos + volReg + levelReg + drrReg + ofConf + ofConvReg;
+            int scoreLarg = gammaReg + gexPos + volReg + levelReg + drrReg + aboveReg + belowReg;
 
             // Determinar: día alcista vs bajista según ZG y GEX Vol
             bool aboveConvex = _zeroConvex > 0 && spot > (double)_zeroConvex;
-            bool today_bull = gammaReg > 0 && !(volReg < 0);
-            bool today_bear = gammaReg < 0 && !(volReg > 0);
+            bool todayBull = gammaReg > 0 && !(volReg < 0);
+            bool todayBear = gammaReg < 0 && !(volReg > 0);
 
             // Componentes alineados para confirmar régimen alcista/bajista
             bool allBull = gexPos > 0 && drrReg > 0 && levelReg > 0 && aboveConvex;
@@ -961,18 +961,18 @@ namespace ATAS.Indicators.Technical
             int bearCount = (gammaReg < 0 ? 1 : 0) + (gexPos < 0 ? 1 : 0) + (volReg <= 0 ? 1 : 0) + (levelReg < 0 ? 1 : 0) + (drrReg < 0 ? 1 : 0) + (!aboveConvex ? 1 : 0);
 
             // Validador: approved solo si régimen coherente
-            bool aaaBull = today_bull && allBull;
-            bool aaaBear = today_bear && allBear;
+            bool aaaBull = todayBull && allBull;
+            bool aaaBear = todayBear && allBear;
 
             // Mensaje principal: qué dice el motor sobre el día
             string msg;
             Color msgCol;
-            bool isFreeSignal = aaaBull || aaaBear;
-            if (aaaBull) { msg = "▲  LARGO APROBADO  ✓ AAA"; msgCol = Color.FromArgb(255, 60, 240, 100); isFreeSignal = true; }
-            else if (aaaBear) { msg = "▼  CORTO APROBADO  ✓ AAA"; msgCol = Color.FromArgb(255, 240, 70, 70); isFreeSignal = true; }
-            else if (today_bull && bullCount >= 4)
+            bool isApproved = aaaBull || aaaBear;
+            if (aaaBull) { msg = "▲  LARGO APROBADO  ✓ AAA"; msgCol = Color.FromArgb(255, 60, 240, 100); isApproved = true; }
+            else if (aaaBear) { msg = "▼  CORTO APROBADO  ✓ AAA"; msgCol = Color.FromArgb(255, 240, 70, 70); isApproved = true; }
+            else if (todayBull && bullCount >= 4)
             { msg = "△  LARGO PARCIAL   (" + bullCount.ToString() + "/6)"; msgCol = Color.FromArgb(255, 160, 230, 130); }
-            else if (today_bear && bearCount >= 4)
+            else if (todayBear && bearCount >= 4)
             { msg = "▽  CORTO PARCIAL   (" + bearCount.ToString() + "/6)"; msgCol = Color.FromArgb(255, 230, 130, 100); }
             else { msg = "◆  SIN CONFLUENCIA"; msgCol = Color.FromArgb(255, 140, 140, 140); }
 
@@ -991,8 +991,8 @@ namespace ATAS.Indicators.Technical
             // ── Régimen de dealers: ZG + convexidad encima / debajo del spot ──
             bool aboveZg = spot > zg;
             bool gexOiPos = gexOiTotal > 0;
-            bool cushionBelow = ofDexAbove < 0 && ofConv > 0;
-            bool slideBelow = ofDexAbove > 0 && ofConv < 0;
+            bool cushionBelow = gexOiAbove < 0 && gexOiBelow > 0;
+            bool slideBelow = gexOiAbove > 0 && gexOiBelow < 0;
             string regTitle, regLine1, regLine2, regTactic;
             Color regCol;
             if (aboveZg && gexOiPos && cushionBelow)
@@ -1075,7 +1075,7 @@ namespace ATAS.Indicators.Technical
             // Fondo del panel
             c.FillRectangle(Color.FromArgb(220, 8, 10, 18), new Rectangle(snX, snY, panelW, panelH));
             c.FillRectangle(Color.FromArgb(48, dirCol.R, dirCol.G, dirCol.B), new Rectangle(snX + 1, cellTop, 89, contentH));
-            int resAlpha = isFreeSignal || aaaBull || aaaBear ? 75 : 25;
+            int resAlpha = isApproved || aaaBull || aaaBear ? 75 : 25;
             c.FillRectangle(Color.FromArgb(resAlpha, msgCol.R, msgCol.G, msgCol.B), new Rectangle(snX + 90 + 1, cellTop, 107, contentH));
             c.FillRectangle(Color.FromArgb(18, 160, 165, 210), new Rectangle(snX + 90 + 108 + 1, cellTop, 71, contentH));
             c.FillRectangle(Color.FromArgb(14, 130, 160, 200), new Rectangle(snX + 90 + 108 + 72 + 1, cellTop, 113, contentH));
@@ -1155,19 +1155,19 @@ namespace ATAS.Indicators.Technical
             // Col 2 - Confluencia
             int _cx = snX + 90 + 7;   // interior, dejando 1px para la pared
             int _cw_ = 94;
-            if (isFreeSignal)
+            if (isApproved)
             {
                 RenderPen _bar = new RenderPen(Color.FromArgb(160, msgCol.R, msgCol.G, msgCol.B), 1);
                 c.DrawLine(_bar, snX + 90 + 1, cellTop, snX + 90 + 108, cellTop);
             }
             string _confMsg = msg.Trim();
             _confMsg = _confMsg.Replace("  APROBADO  ", " ✓ ").Replace("  PARCIAL   ", " ~ ").Replace("  CONFLUENCIA", "").Replace("  ", " ");
-            c.DrawString(Clip(_confMsg, isFreeSignal ? _fBold : _fSmall, _cw_), isFreeSignal ? _fBold : _fSmall, msgCol, _cx, rowTop + 2);
+            c.DrawString(Clip(_confMsg, isApproved ? _fBold : _fSmall, _cw_), isApproved ? _fBold : _fSmall, msgCol, _cx, rowTop + 2);
             c.DrawString(Clip(regTitle, _fSmall, _cw_), _fSmall, Color.FromArgb(170, regCol.R, regCol.G, regCol.B), _cx, rowBottom + 2);
 
             // Col 3 - Componentes del score
             int _gx = snX + 90 + 108 + 7;
-            var _rows = new[] { gammaReg, gexPos, volReg, levelReg, drrReg, ofConf, ofConvReg };
+            var _rows = new[] { gammaReg, gexPos, volReg, levelReg, drrReg, aboveReg, belowReg };
             var _rowIcons = new[] { "①","②","③","④","⑤","⑥","⑦" };
             for (int ridx = 0; ridx < 7; ridx++)
             {
