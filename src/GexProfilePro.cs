@@ -1143,43 +1143,43 @@ namespace ATAS.Indicators.Technical
             int w3 = c.MeasureString(linea3, _fBold).Width;
             c.DrawString(regTactic, _fSmall, Color.FromArgb(210, regCol.R, regCol.G, regCol.B), snX + 7 + w3, autoY1 + 42);
 
-            int _lx = snX + 7;
-            int _scoreW = 76;
+            int col1X = snX + 7;
+            int scoreW = 76;
             string scoreStr = $"{scoreLarg:+#;-#;0}/9";
-            c.DrawString(Clip(dirArrow, _fBold, _scoreW), _fBold, dirCol, _lx, rowTop + 2);
-            c.DrawString(scoreStr, _fSmall, Color.FromArgb(190, dirCol.R, dirCol.G, dirCol.B), _lx, rowBottom + 2);
-            int _sw = c.MeasureString(scoreStr, _fSmall).Width;
-            c.DrawString(Clip("[" + scoreBar + "]", _fSmall, _scoreW - _sw - 4),
-                         _fSmall, Color.FromArgb(145, dirCol.R, dirCol.G, dirCol.B), _lx + _sw + 4, rowBottom + 2);
+            c.DrawString(Clip(dirArrow, _fBold, scoreW), _fBold, dirCol, col1X, rowTop + 2);
+            c.DrawString(scoreStr, _fSmall, Color.FromArgb(190, dirCol.R, dirCol.G, dirCol.B), col1X, rowBottom + 2);
+            int scoreStrW = c.MeasureString(scoreStr, _fSmall).Width;
+            c.DrawString(Clip("[" + scoreBar + "]", _fSmall, scoreW - scoreStrW - 4),
+                         _fSmall, Color.FromArgb(145, dirCol.R, dirCol.G, dirCol.B), col1X + scoreStrW + 4, rowBottom + 2);
 
             // Col 2 - Confluencia
-            int _cx = snX + 90 + 7;   // interior, dejando 1px para la pared
-            int _cw_ = 94;
+            int col2X = snX + 90 + 7;   // interior, dejando 1px para la pared
+            int col2W = 94;
             if (isApproved)
             {
-                RenderPen _bar = new RenderPen(Color.FromArgb(160, msgCol.R, msgCol.G, msgCol.B), 1);
-                c.DrawLine(_bar, snX + 90 + 1, cellTop, snX + 90 + 108, cellTop);
+                RenderPen approvedPen = new RenderPen(Color.FromArgb(160, msgCol.R, msgCol.G, msgCol.B), 1);
+                c.DrawLine(approvedPen, snX + 90 + 1, cellTop, snX + 90 + 108, cellTop);
             }
-            string _confMsg = msg.Trim();
-            _confMsg = _confMsg.Replace("  APROBADO  ", " ✓ ").Replace("  PARCIAL   ", " ~ ").Replace("  CONFLUENCIA", "").Replace("  ", " ");
-            c.DrawString(Clip(_confMsg, isApproved ? _fBold : _fSmall, _cw_), isApproved ? _fBold : _fSmall, msgCol, _cx, rowTop + 2);
-            c.DrawString(Clip(regTitle, _fSmall, _cw_), _fSmall, Color.FromArgb(170, regCol.R, regCol.G, regCol.B), _cx, rowBottom + 2);
+            string confMsg = msg.Trim();
+            confMsg = confMsg.Replace("  APROBADO  ", " ✓ ").Replace("  PARCIAL   ", " ~ ").Replace("  CONFLUENCIA", "").Replace("  ", " ");
+            c.DrawString(Clip(confMsg, isApproved ? _fBold : _fSmall, col2W), isApproved ? _fBold : _fSmall, msgCol, col2X, rowTop + 2);
+            c.DrawString(Clip(regTitle, _fSmall, col2W), _fSmall, Color.FromArgb(170, regCol.R, regCol.G, regCol.B), col2X, rowBottom + 2);
 
             // Col 3 - Componentes del score
-            int _gx = snX + 90 + 108 + 7;
-            var _rows = new[] { gammaReg, gexPos, volReg, levelReg, drrReg, aboveReg, belowReg };
-            var _rowIcons = new[] { "①","②","③","④","⑤","⑥","⑦" };
+            int col3X = snX + 90 + 108 + 7;
+            var scoreParts = new[] { gammaReg, gexPos, volReg, levelReg, drrReg, aboveReg, belowReg };
+            var scoreIcons = new[] { "①","②","③","④","⑤","⑥","⑦" };
             for (int ridx = 0; ridx < 7; ridx++)
             {
-                int v = _rows[ridx];
+                int v = scoreParts[ridx];
                 var icCol = v > 0 ? Color.FromArgb(230, 40, 220, 80) : v < 0 ? Color.FromArgb(230, 220, 50, 50) : Color.FromArgb(150, 120, 120, 120);
-                int cellX = _gx + ridx * 9;
-                c.DrawString(_rowIcons[ridx], _fSmall, Color.FromArgb(90, 150, 150, 175), cellX, rowTop + 2);
+                int cellX = col3X + ridx * 9;
+                c.DrawString(scoreIcons[ridx], _fSmall, Color.FromArgb(90, 150, 150, 175), cellX, rowTop + 2);
                 c.FillRectangle(icCol, new System.Drawing.Rectangle(cellX + 1, rowBottom + 4, 7, 8));
             }
 
             // Col 4 - Zona / Ballena
-            int _fx = snX + 90 + 108 + 72 + 7;
+            int col4X = snX + 90 + 108 + 72 + 7;
             {
                 // Prioridad: apoyado en CW/PW (Convex-Zero) > Zero Gamma > spot vs ZG
                 double cwLvl = _ofZeroMcall > 0 ? _ofZeroMcall : _cwApi;
@@ -1192,29 +1192,29 @@ namespace ATAS.Indicators.Technical
                 else if (spot > zg && zg > 0) zonaDesc = "ZG → CW";
                 else if (zg > 0) zonaDesc = "PW → ZG";
                 else zonaDesc = "—";
-                bool ballenaFresh2 = _wSignal != OFSignal.None && (DateTime.UtcNow - _wTime).TotalMinutes < 120;
-                bool isBuy2 = _wSignal == OFSignal.BuyFromZG || _wSignal == OFSignal.BuyFromPW;
-                string ballenaTxt = !ballenaFresh2 ? "Sin ballena" : isBuy2 ? "▲ BALLENA" : "▼ BALLENA";
-                var ballenaCol = !ballenaFresh2 ? Color.FromArgb(105, 105, 120)
-                                 : isBuy2 ? Color.FromArgb(255, 40, 230, 90) : Color.FromArgb(255, 230, 50, 60);
-                int colG = 100; // ancho de la Col 4
+                bool ballenaFresh = _wSignal != OFSignal.None && (DateTime.UtcNow - _wTime).TotalMinutes < 120;
+                bool isBuy = _wSignal == OFSignal.BuyFromZG || _wSignal == OFSignal.BuyFromPW;
+                string ballenaTxt = !ballenaFresh ? "Sin ballena" : isBuy ? "▲ BALLENA" : "▼ BALLENA";
+                var ballenaCol = !ballenaFresh ? Color.FromArgb(105, 105, 120)
+                                 : isBuy ? Color.FromArgb(255, 40, 230, 90) : Color.FromArgb(255, 230, 50, 60);
+                int col4W = 100; // ancho de la Col 4
                 string zonaLine = "Zona: " + zonaDesc;
-                c.DrawString(Clip(zonaLine, _fSmall, colG / 2), _fSmall, Color.FromArgb(175, 185, 210), _fx, rowTop + 2);
-                int zonaColW = c.MeasureString(Clip(zonaLine, _fSmall, colG / 2), _fSmall).Width;
-                c.DrawString(Clip(ballenaTxt, ballenaFresh2 ? _fBold : _fSmall, colG - zonaColW - 8),
-                             ballenaFresh2 ? _fBold : _fSmall, ballenaCol, _fx + zonaColW + 8, rowTop + 2);
+                c.DrawString(Clip(zonaLine, _fSmall, col4W / 2), _fSmall, Color.FromArgb(175, 185, 210), col4X, rowTop + 2);
+                int zonaColW = c.MeasureString(Clip(zonaLine, _fSmall, col4W / 2), _fSmall).Width;
+                c.DrawString(Clip(ballenaTxt, ballenaFresh ? _fBold : _fSmall, col4W - zonaColW - 8),
+                             ballenaFresh ? _fBold : _fSmall, ballenaCol, col4X + zonaColW + 8, rowTop + 2);
 
-                if (ballenaFresh2)
+                if (ballenaFresh)
                 {
                     string tp1 = _wTP1 > 0 ? $"T1:{_wTP1:F0}" : "";
                     string tp2 = _wTP2 > 0 ? $"  T2:{_wTP2:F0}" : "";
                     string sl  = _wStop > 0 ? $"  SL:{_wStop:F0}" : "";
-                    c.DrawString(tp1 + tp2 + sl, _fSmall, Color.FromArgb(190, 210, 220), _fx, rowBottom + 2);
+                    c.DrawString(tp1 + tp2 + sl, _fSmall, Color.FromArgb(190, 210, 220), col4X, rowBottom + 2);
                 }
                 else
                 {
                     c.DrawString($"DEX: {_ofDexoflow:F1}   ZGR: {_ofZgr:F0}", _fSmall,
-                                Color.FromArgb(130, 140, 160), _fx, rowBottom + 2);
+                                Color.FromArgb(130, 140, 160), col4X, rowBottom + 2);
                 }
             }
 
@@ -1223,9 +1223,9 @@ namespace ATAS.Indicators.Technical
             // Paleta: verde = alcista, rojo = bajista, gris = neutro/sin datos.
             if (ShowOrderflow && ShowEqualizer)
             {
-                int _ex = snX + 90 + 108 + 72 + 114 + 7;
-                int _ew = snX + panelW - _ex - 7 - 2;   // ancho disponible
-                if (_ew > 60)
+                int eqX = snX + 90 + 108 + 72 + 114 + 7;
+                int eqW = snX + panelW - eqX - 7 - 2;   // ancho disponible
+                if (eqW > 60)
                 {
                     // Umbral de ballena: mínimo absoluto para normalizar barras
                     double whaleThr = Math.Max(Math.Abs(WhaleThreshold) * 4, 1);
@@ -1233,8 +1233,8 @@ namespace ATAS.Indicators.Technical
                     const int lblW   = 28;  // ancho de la etiqueta "DEX"/"GEX"
 
                     // dotZone: espacio horizontal para el sparkline de fondo (escala igual a barra)
-                    int dotZone = Math.Min(140, (int)(_ew / 2));
-                    int barZone = _ew - lblW - 38 - dotZone - 6; // 38 = espacio valor final
+                    int dotZone = Math.Min(140, (int)(eqW / 2));
+                    int barZone = eqW - lblW - 38 - dotZone - 6; // 38 = espacio valor final
                     if (barZone < OF_HIST) barZone = OF_HIST;
                     int barH = 13;        // altura de cada fila DEX / GEX
                     int dotD = Math.Max(3, dotZone / OF_HIST); // 1 ppt por bucket (20 buckets en dotZone)
@@ -1254,10 +1254,10 @@ namespace ATAS.Indicators.Technical
                                    double cap, double curMax, int yOff)
                     {
                         // Label
-                        c.DrawString(lbl, _fSmall, Color.FromArgb(140, 140, 175), _ex, yOff + 3);
+                        c.DrawString(lbl, _fSmall, Color.FromArgb(140, 140, 175), eqX, yOff + 3);
 
                         // Área de spikes (dots de fondo)
-                        int histStart2 = _ex + lblW;
+                        int histStart2 = eqX + lblW;
                         int histCount2 = Math.Min(hist.Length, OF_HIST);
                         int hOff = hist.Length - histCount2;
                         for (int b = 0; b < histCount2; b++)
@@ -1340,8 +1340,8 @@ namespace ATAS.Indicators.Technical
                                 spikeBull ? 30 : 180,
                                 spikeBull ? 160 : 30,
                                 spikeBull ? 30 : 30),
-                                new System.Drawing.Rectangle(_ex - 2, spikeRowY, Math.Min(spikeW, _ew), 14));
-                            c.DrawString(spikeLbl, _fSmall, spikeCol, _ex, spikeRowY + 1);
+                                new System.Drawing.Rectangle(eqX - 2, spikeRowY, Math.Min(spikeW, eqW), 14));
+                            c.DrawString(spikeLbl, _fSmall, spikeCol, eqX, spikeRowY + 1);
                         }
                         else if (_spikeTime == DateTime.MinValue)
                         {
@@ -1349,7 +1349,7 @@ namespace ATAS.Indicators.Technical
                             int idleSpikeY = rowBottom + 22 + 2;
                             if (idleSpikeY < cellBot - 2)
                                 c.DrawString("Sin spike  (umbral DEX: " + WhaleThreshold.ToString("F0") + ")",
-                                    _fSmall, Color.FromArgb(70, 130, 135, 155), _ex, idleSpikeY + 1);
+                                    _fSmall, Color.FromArgb(70, 130, 135, 155), eqX, idleSpikeY + 1);
                         }
                     }
                 }
