@@ -358,9 +358,7 @@ namespace ATAS.Indicators.Technical
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12));
 
-            HttpResponseMessage resp;
-            try { resp = await _http.SendAsync(req, cts.Token).ConfigureAwait(false); }
-            catch (Exception ex) { throw; }
+            HttpResponseMessage resp = await _http.SendAsync(req, cts.Token).ConfigureAwait(false);
 
             using (resp)
             {
@@ -624,7 +622,7 @@ namespace ATAS.Indicators.Technical
             context.DrawString(msg, bodyF, Color.FromArgb(220, 220, 200, 200), x, y + OF_HIST);
         }
 
-        // Helper: double? → double seguro (evita CS8629 nullable)
+        // Primer valor distinto de cero entre las claves
         private static double Nz(JObject j, params string[] keys)
         {
             foreach (var k in keys)
@@ -785,8 +783,7 @@ namespace ATAS.Indicators.Technical
 
                 if (ShowClassicStrike && barH >= 7)
                 {
-                    int strikeInt = (int)s.Price;
-                    string strikePriceStr = strikeInt.ToString();
+                    string strikePriceStr = ((int)s.Price).ToString();
                     var strikeSize = c.MeasureString(strikePriceStr, _fSmall);
                     int strikeX = Math.Max(0, originX - strikeSize.Width - 3);
                     c.DrawString(strikePriceStr, _fSmall, Color.FromArgb(190, 190, 190), strikeX, y - 5);
@@ -842,8 +839,7 @@ namespace ATAS.Indicators.Technical
 
                 if (ShowConvexStrike && barH >= 7)
                 {
-                    int strikeInt = (int)s.Price;
-                    string strikeStr = strikeInt.ToString();
+                    string strikeStr = ((int)s.Price).ToString();
                     c.DrawString(strikeStr, _fSmall, Color.FromArgb(190, 190, 190), anchorX + 3, y - 5);
                 }
             }
@@ -968,8 +964,8 @@ namespace ATAS.Indicators.Technical
             string msg;
             Color msgCol;
             bool isApproved = aaaBull || aaaBear;
-            if (aaaBull) { msg = "▲  LARGO APROBADO  ✓ AAA"; msgCol = Color.FromArgb(255, 60, 240, 100); isApproved = true; }
-            else if (aaaBear) { msg = "▼  CORTO APROBADO  ✓ AAA"; msgCol = Color.FromArgb(255, 240, 70, 70); isApproved = true; }
+            if (aaaBull) { msg = "▲  LARGO APROBADO  ✓ AAA"; msgCol = Color.FromArgb(255, 60, 240, 100); }
+            else if (aaaBear) { msg = "▼  CORTO APROBADO  ✓ AAA"; msgCol = Color.FromArgb(255, 240, 70, 70); }
             else if (todayBull && bullCount >= 4)
             { msg = "△  LARGO PARCIAL   (" + bullCount.ToString() + "/6)"; msgCol = Color.FromArgb(255, 160, 230, 130); }
             else if (todayBear && bearCount >= 4)
@@ -1075,7 +1071,7 @@ namespace ATAS.Indicators.Technical
             // Fondo del panel
             c.FillRectangle(Color.FromArgb(220, 8, 10, 18), new Rectangle(snX, snY, panelW, panelH));
             c.FillRectangle(Color.FromArgb(48, dirCol.R, dirCol.G, dirCol.B), new Rectangle(snX + 1, cellTop, 89, contentH));
-            int resAlpha = isApproved || aaaBull || aaaBear ? 75 : 25;
+            int resAlpha = isApproved ? 75 : 25;
             c.FillRectangle(Color.FromArgb(resAlpha, msgCol.R, msgCol.G, msgCol.B), new Rectangle(snX + 90 + 1, cellTop, 107, contentH));
             c.FillRectangle(Color.FromArgb(18, 160, 165, 210), new Rectangle(snX + 90 + 108 + 1, cellTop, 71, contentH));
             c.FillRectangle(Color.FromArgb(14, 130, 160, 200), new Rectangle(snX + 90 + 108 + 72 + 1, cellTop, 113, contentH));
@@ -1093,13 +1089,12 @@ namespace ATAS.Indicators.Technical
             if (_minDte == 0)
             {
                 var dteLbl = " 0DTE ";
-                var dteMeasured = c.MeasureString(dteLbl, _fSmall);
-                int dteW = dteMeasured.Width;
+                int dteW = c.MeasureString(dteLbl, _fSmall).Width;
                 c.FillRectangle(Color.FromArgb(200, 200, 130, 0), new Rectangle(snX + panelW - dteW - 4, snY + 3, dteW, 14));
                 c.DrawString(dteLbl, _fSmall, Color.FromArgb(255, 15, 15, 15), snX + panelW - dteW - 4, snY + 4);
             }
 
-            // Sección 10: Footer (Racionalidad)
+            // Footer (Racionalidad)
             c.FillRectangle(Color.FromArgb(185, 10, 13, 22), new Rectangle(snX + 1, cellBot, panelW - 2, 70));
             int autoY1 = cellBot + 5;
 
@@ -1233,7 +1228,7 @@ namespace ATAS.Indicators.Technical
                     const int lblW   = 28;  // ancho de la etiqueta "DEX"/"GEX"
 
                     // dotZone: espacio horizontal para el sparkline de fondo (escala igual a barra)
-                    int dotZone = Math.Min(140, (int)(eqW / 2));
+                    int dotZone = Math.Min(140, eqW / 2);
                     int barZone = eqW - lblW - 38 - dotZone - 6; // 38 = espacio valor final
                     if (barZone < OF_HIST) barZone = OF_HIST;
                     int barH = 13;        // altura de cada fila DEX / GEX
@@ -1332,8 +1327,7 @@ namespace ATAS.Indicators.Technical
                             string ageStr    = elapsed.TotalMinutes < 1 ? $"{(int)elapsed.TotalSeconds}s" :
                                                elapsed.TotalMinutes < 60 ? $"{(int)elapsed.TotalMinutes}m" : $"{(int)elapsed.TotalHours}h";
                             string spikeLbl  = $"{spikeGlyph}  DEX {_spikeVal:+0.#;-0.#}  {_spikeTime:HH:mm:ss}  (hace {ageStr})";
-                            var spikeMs      = c.MeasureString(spikeLbl, _fSmall);
-                            int spikeW       = spikeMs.Width + 8;
+                            int spikeW       = c.MeasureString(spikeLbl, _fSmall).Width + 8;
                             // Sombra / fondo
                             c.FillRectangle(Color.FromArgb(
                                 spikeBull ? 40 : 45,
@@ -1556,7 +1550,7 @@ namespace ATAS.Indicators.Technical
 
             HttpResponseMessage resp;
             try { resp = await _http.SendAsync(req, cts.Token).ConfigureAwait(false); }
-            catch (Exception ex) { /* silencioso — no romper GEX por falla OF */ return; }
+            catch { /* silencioso — no romper GEX por falla OF */ return; }
 
             using (resp)
             {
@@ -1607,7 +1601,7 @@ namespace ATAS.Indicators.Technical
             // La ballena (DEX sweep) solo cuenta si GEX va en el mismo sentido
             // y el spot está dentro de la tolerancia de un nivel del dealer.
 
-            double spot = _spotApi > 0 ? _spotApi : 0;
+            double spot = _spotApi;
             if (spot <= 0) return;
 
             double dex = _ofDexoflow;
@@ -1711,10 +1705,10 @@ namespace ATAS.Indicators.Technical
                 c.DrawLine(pen, ax, ey, ax - 10, ey - 14);
                 c.DrawLine(pen, ax - 10, ey - 14, ax + 10, ey - 14);
             }
-            var _fBold2 = _fBold ??= new RenderFont("Segoe UI", 8f, FontStyle.Bold);
+            _fBold ??= new RenderFont("Segoe UI", 8f, FontStyle.Bold);
             string lbl = _wSignal == OFSignal.BuyFromZG || _wSignal == OFSignal.SellFromZG ? "ZG" :
                          buy ? "PW" : "CW";
-            c.DrawString(buy ? "▲ " + lbl : "▼ " + lbl, _fBold2, arrCol, ax + 10 + 4, ey - 6);
+            c.DrawString(buy ? "▲ " + lbl : "▼ " + lbl, _fBold, arrCol, ax + 10 + 4, ey - 6);
         }
 
         private void DrawSignalTPLines(RenderContext c, int chartW, decimal mult)
